@@ -1,0 +1,26 @@
+using System.Windows;
+
+namespace DevilFruit
+{
+    public partial class EnableFaceCameraNoticeWindow : Window
+    {
+        public EnableFaceCameraNoticeWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void OnYesClick(object? sender, RoutedEventArgs e)
+        {
+            // Setting DialogResult closes a window shown with ShowDialog. The explicit Close
+            // covers the Show case.
+            DialogResult = true;
+            Close();
+        }
+
+        private void OnNoClick(object? sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
+            Close();
+        }
+    }
+}
