@@ -15,6 +15,7 @@ public class DevilFruitSettings
     public static readonly string[] ResolutionChoices = { "1K", "2K", "4K" };
     public static readonly string DefaultScreenCaptureFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DevilFruit", "ViewportCapturedImages");
     public static readonly string DefaultSaveFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DevilFruit", "GeneratedImages");
+    public static readonly string DefaultAssetsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DevilFruit", "Assets");
     private readonly Rhino.PersistentSettings _settings;
 
     /// <summary>
@@ -28,6 +29,8 @@ public class DevilFruitSettings
 
     public const string DefaultAspectRatio = "16:9";
     public const string DefaultResolution = "2K";
+    public const string DefaultVoiceName = "Zephyr";
+    public const int DefaultCopilotPort = 8080;
 
     private const string AspectRatioKey = "AspectRatio";
     private const string ResolutionKey = "Resolution";
@@ -42,6 +45,8 @@ public class DevilFruitSettings
     private const string EditorWindowWidthKey = "EditorWindowWidth";
     private const string EditorWindowHeightKey = "EditorWindowHeight";
     private const string EditorGalleryWidthKey = "EditorGalleryWidth";
+    private const string VoiceNameKey = "VoiceName";
+    private const string CopilotPortKey = "CopilotPort";
 
     /// <summary>
     /// Holds every AspectRatioChoices entry paired with every ResolutionChoices entry, so a new
@@ -111,6 +116,12 @@ public class DevilFruitSettings
 
         if (!_settings.TryGetBool(UseViewportAsReferenceKey, out _))
             _settings.SetBool(UseViewportAsReferenceKey, false);
+
+        if (!_settings.TryGetString(VoiceNameKey, out _))
+            _settings.SetString(VoiceNameKey, DefaultVoiceName);
+
+        if (!_settings.TryGetInteger(CopilotPortKey, out _))
+            _settings.SetInteger(CopilotPortKey, DefaultCopilotPort);
 
         // The folder paths are read through the properties, so a stored path is created here, not
         // just the defaults. An empty or invalid stored path makes the constructor throw.
@@ -189,6 +200,18 @@ public class DevilFruitSettings
     {
         get => _settings.GetBool(UseViewportAsReferenceKey, false);
         set => _settings.SetBool(UseViewportAsReferenceKey, value);
+    }
+
+    public string VoiceName
+    {
+        get => _settings.GetString(VoiceNameKey, DefaultVoiceName);
+        set => _settings.SetString(VoiceNameKey, value ?? DefaultVoiceName);
+    }
+
+    public int CopilotPort
+    {
+        get => _settings.GetInteger(CopilotPortKey, DefaultCopilotPort);
+        set => _settings.SetInteger(CopilotPortKey, value);
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Render;
 
 namespace DevilFruit
 {

@@ -74,7 +74,7 @@ namespace DevilFruit.WorkerClasses
                 
                 var config = new LiveConnectConfig
                 {
-                    ResponseModalities = new List<Modality> { Modality.AUDIO },
+                    ResponseModalities = new List<Modality> { Modality.Audio },
                     OutputAudioTranscription = new AudioTranscriptionConfig(),
                     InputAudioTranscription = new AudioTranscriptionConfig(),
                     SystemInstruction = new Content
