@@ -8,7 +8,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DevilFruit.Example;
 using Grasshopper.GUI.Base;
 using Grasshopper.Kernel.Components;
 using Grasshopper.Kernel.Special;
@@ -32,14 +31,6 @@ public class CopilotServerTests : IDisposable
         Console.SetOut(_savedOut);
     }
 
-    private static void Type(string lines)
-    {
-        var savedIn = Console.In;
-        Console.SetIn(new StringReader(lines));
-        try { Host.Run(); }
-        finally { Console.SetIn(savedIn); }
-    }
-
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -53,7 +44,7 @@ public class CopilotServerTests : IDisposable
     private static async Task<ClientWebSocket> StartServer()
     {
         int port = FreePort();
-        Type($"Grasshopper\nDFSetCopilotPort\n{port}\nDFStartCopilotServer\n");
+        HostSession.Run("Grasshopper", "DFSetCopilotPort", $"{port}", "DFStartCopilotServer");
         return await Connect(port);
     }
 
@@ -246,13 +237,13 @@ public class CopilotServerTests : IDisposable
         int oldPort = McpServer.ActivePort;
         int newPort = FreePort();
 
-        Type($"DFSetCopilotPort\n{newPort}\n");
+        HostSession.Run("DFSetCopilotPort", $"{newPort}");
         Assert.Equal(newPort, McpServer.ActivePort);
         using var ws = await Connect(newPort);
         Assert.Equal("pong", (string)(await Call(ws, "ping"))["result"]);
         await Assert.ThrowsAsync<WebSocketException>(() => Connect(oldPort));
 
-        Type($"DFSetCopilotPort\n{newPort}\n");
+        HostSession.Run("DFSetCopilotPort", $"{newPort}");
         Assert.Equal("pong", (string)(await Call(ws, "ping"))["result"]);
     }
 }
