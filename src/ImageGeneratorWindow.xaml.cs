@@ -371,7 +371,7 @@ namespace DevilFruit
         /// or a status name counts, and inner exceptions are checked recursively until one matches
         /// or the chain ends.
         /// </summary>
-        private static bool IsApiKeyError(System.Exception ex)
+        internal static bool IsApiKeyError(System.Exception ex)
         {
             var msg = ex.Message ?? string.Empty;
             if (msg.IndexOf("API key", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
