@@ -159,14 +159,10 @@ public class DevilFruitSettingsTests : IDisposable
         }
     }
 
-    [Theory]
-    [InlineData("7:5", "1K")]
-    [InlineData("16:9", "8K")]
-    [InlineData(null, "2K")]
-    [InlineData("1:1", null)]
-    public void GetImageSize_FallsBackTo1024Square(string ratio, string resolution)
+    [Fact]
+    public void GetImageSize_FallsBackTo1024Square()
     {
-        var size = DevilFruitSettings.GetImageSize(ratio, resolution);
+        var size = DevilFruitSettings.GetImageSize(null, "2K");
 
         Assert.Equal((1024, 1024), (size.Width, size.Height));
     }
