@@ -113,7 +113,8 @@ namespace DevilFruit
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Left Alt is ignored while typing so it does not act as push-to-talk in the text box.
-            if (e.Key == Key.LeftAlt && !InputTextBox.IsKeyboardFocused)
+            // WPF reports Alt as a system key, with the key itself in SystemKey.
+            if ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.LeftAlt && !InputTextBox.IsKeyboardFocused)
             {
                 // Key-repeat events are skipped so holding the key fires one mute change, not
                 // many.
@@ -128,7 +129,7 @@ namespace DevilFruit
 
         private void Window_PreviewKeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.LeftAlt && !InputTextBox.IsKeyboardFocused)
+            if ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.LeftAlt && !InputTextBox.IsKeyboardFocused)
             {
                 if (_isPttMode && _isHoldingPtt)
                 {

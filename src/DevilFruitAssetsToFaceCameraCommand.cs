@@ -184,6 +184,8 @@ namespace DevilFruit
                         changed = true;
                     }
                 }
+
+                if (changed) _trackedDoc.Views.Redraw();
             }
             finally
             {

@@ -174,8 +174,8 @@ namespace DevilFruit
                 gpTarget.Constrain(targetMesh, false);
                 gpTarget.DrawLineFromPoint(basePt, true);
 
-                // The preview both draws the ghosted blocks and records each instance's delta;
-                // step 5 applies whatever the last mouse position produced.
+                // The preview both draws the ghosted blocks and records each instance's delta; the
+                // deltas are taken again at the picked point before step 5 applies them.
                 gpTarget.DynamicDraw += (sender, e) =>
                 {
                     Point3d currentPt = e.CurrentPoint;
@@ -214,12 +214,23 @@ namespace DevilFruit
                 if (gpTarget.Get() != GetResult.Point)
                     break;
 
+                // Typed coordinates raise no preview frame there, so the picked point's deltas are
+                // computed here the same way.
+                Point3d targetPt = gpTarget.Point();
+                Vector3d targetXYDelta = new Vector3d(targetPt.X - basePt.X, targetPt.Y - basePt.Y, 0);
+                foreach (Guid id in selectedAssetIds)
+                {
+                    Point3d instancePt = initialPoints[id];
+                    Ray3d ray = new Ray3d(instancePt + targetXYDelta + new Vector3d(0, 0, 100000.0), Vector3d.ZAxis * -1.0);
+                    double t = Rhino.Geometry.Intersect.Intersection.MeshRay(targetMesh, ray);
+                    finalTranslationDeltas[id] = new Vector3d(targetXYDelta.X, targetXYDelta.Y, t >= 0 ? ray.PointAt(t).Z - instancePt.Z : 0);
+                }
+
                 // 5. Apply sliding transforms to all selected objects
                 int assetsSlidInThisPass = 0;
                 foreach (Guid id in selectedAssetIds)
                 {
-                    // If no preview frame ran, the id has no delta and the instance is left
-                    // unmoved.
+                    // Every id has its delta to the picked point.
                     if (finalTranslationDeltas.ContainsKey(id))
                     {
                         Vector3d delta = finalTranslationDeltas[id];

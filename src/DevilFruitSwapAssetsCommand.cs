@@ -95,11 +95,13 @@ namespace DevilFruit
                 if (existingDef == null)
                 {
                     // Create new definition stub and link source archive
+                    int defIndex = -1;
                     try
                     {
                         // An empty definition is created first, then linked to the file, which
-                        // fills in its geometry.
-                        int defIndex = doc.InstanceDefinitions.Add(
+                        // fills in its geometry; it is deleted again when the link fails, so a
+                        // later run does not find it by name and reuse it empty.
+                        defIndex = doc.InstanceDefinitions.Add(
                             defName,
                             "DevilFruit Asset",
                             Point3d.Origin,
@@ -119,12 +121,14 @@ namespace DevilFruit
                             else
                             {
                                 RhinoApp.WriteLine("Failed to load asset geometry from: " + path);
+                                doc.InstanceDefinitions.Delete(defIndex, true, true);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         RhinoApp.WriteLine("Exception loading asset: " + ex.Message);
+                        if (defIndex >= 0) doc.InstanceDefinitions.Delete(defIndex, true, true);
                     }
                 }
                 else

@@ -207,9 +207,10 @@ namespace DevilFruit
                 double factor = minScale + rand.NextDouble() * (maxScale - minScale);
                 Transform scale = Transform.Scale(instancePoint, factor);
 
-                // Apply transformation to object in the document context only
-                doc.Objects.Transform(instance.Id, scale, true);
-                count++;
+                // Apply transformation to object in the document context only; a locked
+                // instance is not transformed and not counted.
+                if (doc.Objects.Transform(instance.Id, scale, true) != Guid.Empty)
+                    count++;
             }
 
             doc.Views.Redraw();

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -256,16 +257,16 @@ namespace DevilFruit
         private void CheckForEmailExtraction(StringBuilder builder)
         {
             string logText = builder.ToString();
-            // Match the first <EMAIL>...</EMAIL> block, lazily and across lines, with the
+            // Match the first non-empty <EMAIL>...</EMAIL> block, lazily and across lines, with the
             // surrounding whitespace dropped. The builder holds every fragment received since the
             // last clear, so a tag split across several fragments still matches once its closing
             // tag arrives.
-            var match = Regex.Match(logText, @"<EMAIL>\s*(.*?)\s*</EMAIL>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            var match = Regex.Matches(logText, @"<EMAIL>\s*(.*?)\s*</EMAIL>", RegexOptions.Singleline | RegexOptions.IgnoreCase)
+                .FirstOrDefault(m => !string.IsNullOrWhiteSpace(m.Groups[1].Value)) ?? Match.Empty;
             if (match.Success)
             {
                 string extractedEmail = match.Groups[1].Value.Trim();
-                // An empty block leaves the logs as they are, so a later non-empty block in the
-                // same text can still be matched.
+                // Empty blocks are passed over above and leave the logs as they are.
                 if (string.IsNullOrWhiteSpace(extractedEmail)) return;
 
                 Dispatcher.InvokeAsync(() =>

@@ -11,8 +11,8 @@ namespace DevilFruit
 
         private void OnYesClick(object? sender, RoutedEventArgs e)
         {
-            // Setting DialogResult closes a window shown with ShowDialog. The explicit Close
-            // covers the Show case.
+            // Setting DialogResult closes a window shown with ShowDialog, as its caller shows it;
+            // a window shown with Show could not take a DialogResult.
             DialogResult = true;
             Close();
         }

@@ -174,11 +174,11 @@ namespace DevilFruit
                     var scFolder = _settings.ScreenCaptureFolder;
                     if (!string.IsNullOrWhiteSpace(scFolder))
                     {
-                        Directory.CreateDirectory(scFolder);
                         var scFileName = $"ScreenCapture_{System.DateTime.Now:yyyyMMdd_HHmmss_fff}.png";
                         var scPath = Path.Combine(scFolder, scFileName);
                         try
                         {
+                            Directory.CreateDirectory(scFolder);
                             File.WriteAllBytes(scPath, viewportImage);
                         }
                         catch

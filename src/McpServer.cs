@@ -31,7 +31,17 @@ namespace DevilFruit
                 _server = new WebSocketServer($"ws://127.0.0.1:{ActivePort}", true);
                 _server.Start(socket =>
                 {
-                    socket.OnOpen = () => RhinoApp.WriteLine("[DevilFruit] Connected.");
+                    socket.OnOpen = () =>
+                    {
+                        // A web page's connection always carries its Origin; the assistant's client
+                        // sends none, so a page in the browser cannot drive the canvas.
+                        if (!string.IsNullOrEmpty(socket.ConnectionInfo.Origin))
+                        {
+                            socket.Close();
+                            return;
+                        }
+                        RhinoApp.WriteLine("[DevilFruit] Connected.");
+                    };
                     socket.OnClose = () => RhinoApp.WriteLine("[DevilFruit] Disconnected.");
                     socket.OnMessage = message => HandleMessageWrapper(socket, message);
                 });
@@ -208,6 +218,8 @@ namespace DevilFruit
                             catch (Exception ex)
                             {
                                 RhinoApp.WriteLine("[DevilFruit] Failed to configure Number Slider: " + ex.Message);
+                                SendError(socket, request["id"], "Failed to configure Number Slider: " + ex.Message);
+                                return;
                             }
                         }
 
@@ -287,6 +299,10 @@ namespace DevilFruit
                                         RhinoApp.WriteLine("[DevilFruit] SourceCodeChanged method NOT found!");
                                     }
                                 }
+                                else
+                                {
+                                    throw new InvalidOperationException("no script code property on " + obj.GetType().Name);
+                                }
 
                                 if (obj is IGH_VariableParameterComponent varComp && obj is GH_Component component)
                                 {
@@ -332,6 +348,8 @@ namespace DevilFruit
                             catch (Exception ex)
                             {
                                 RhinoApp.WriteLine("[DevilFruit] Failed to inject script code: " + ex.Message);
+                                SendError(socket, request["id"], "Failed to inject script code: " + ex.Message);
+                                return;
                             }
                         }
 

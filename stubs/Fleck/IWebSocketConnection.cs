@@ -13,5 +13,14 @@ namespace Fleck
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
         Task Send(string message);
+        /// <summary>Starts the closing handshake; no message is handed on after it.</summary>
+        void Close();
+        IWebSocketConnectionInfo ConnectionInfo { get; }
+    }
+
+    /// <summary>What the client's upgrade request told: its Origin header, or null.</summary>
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
     }
 }

@@ -12,13 +12,21 @@ namespace Fleck
     /// A server-side connection over the framework's WebSocket: raises OnOpen, then OnMessage for
     /// each text message, then OnClose once the peer closes or the connection breaks.
     /// </summary>
-    internal class WebSocketConnection : IWebSocketConnection
+    internal class WebSocketConnection : IWebSocketConnection, IWebSocketConnectionInfo
     {
         private readonly WebSocket _socket;
         // The framework's WebSocket allows one send at a time; Send is called without waiting.
         private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        private volatile bool _closing;
 
-        public WebSocketConnection(WebSocket socket) => _socket = socket;
+        public WebSocketConnection(WebSocket socket, string origin)
+        {
+            _socket = socket;
+            Origin = origin;
+        }
+
+        public IWebSocketConnectionInfo ConnectionInfo => this;
+        public string Origin { get; }
 
         public Action OnOpen { get; set; } = () => { };
         public Action OnClose { get; set; } = () => { };
@@ -32,6 +40,20 @@ namespace Fleck
                 if (_socket.State == WebSocketState.Open)
                     await _socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
             }
+            catch (Exception) { } // the connection is gone; Run raises OnClose
+            finally { _sendLock.Release(); }
+        }
+
+        public void Close()
+        {
+            _closing = true;
+            _ = SendClose();
+        }
+
+        private async Task SendClose()
+        {
+            await _sendLock.WaitAsync();
+            try { await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
             catch (Exception) { } // the connection is gone; Run raises OnClose
             finally { _sendLock.Release(); }
         }
@@ -59,7 +81,7 @@ namespace Fleck
                         await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                         break;
                     }
-                    if (result.MessageType == WebSocketMessageType.Text)
+                    if (result.MessageType == WebSocketMessageType.Text && !_closing)
                         OnMessage(Encoding.UTF8.GetString(message.ToArray()));
                 }
             }

@@ -68,8 +68,8 @@ namespace Fleck
             using (client)
             {
                 var stream = client.GetStream();
-                string key = await ReadUpgradeKey(stream);
-                if (key == null) return;
+                var headers = await ReadUpgradeHeaders(stream);
+                if (headers == null || !headers.TryGetValue("Sec-WebSocket-Key", out string key)) return;
 
                 string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + AcceptGuid)));
                 byte[] response = Encoding.ASCII.GetBytes(
@@ -78,7 +78,7 @@ namespace Fleck
                 await stream.WriteAsync(response);
 
                 var socket = WebSocket.CreateFromStream(stream, isServer: true, subProtocol: null, keepAliveInterval: TimeSpan.FromSeconds(30));
-                var connection = new WebSocketConnection(socket);
+                var connection = new WebSocketConnection(socket, headers.GetValueOrDefault("Origin"));
                 lock (_connections) _connections.Add(connection);
                 config(connection);
                 await connection.Run();
@@ -87,10 +87,10 @@ namespace Fleck
         }
 
         /// <summary>
-        /// Reads the request head byte by byte (nothing past it) and returns its Sec-WebSocket-Key,
-        /// or null when the request is not a WebSocket upgrade.
+        /// Reads the request head byte by byte (nothing past it) and returns its header fields, or
+        /// null when it ends early.
         /// </summary>
-        private static async Task<string> ReadUpgradeKey(NetworkStream stream)
+        private static async Task<Dictionary<string, string>> ReadUpgradeHeaders(NetworkStream stream)
         {
             var head = new StringBuilder();
             var one = new byte[1];
@@ -99,13 +99,14 @@ namespace Fleck
                 if (await stream.ReadAsync(one) == 0 || head.Length > 16384) return null;
                 head.Append((char)one[0]);
             }
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in head.ToString().Split("\r\n"))
             {
                 int colon = line.IndexOf(':');
-                if (colon > 0 && line.Substring(0, colon).Trim().Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))
-                    return line.Substring(colon + 1).Trim();
+                if (colon > 0)
+                    headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
             }
-            return null;
+            return headers;
         }
     }
 }

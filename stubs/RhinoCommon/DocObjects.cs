@@ -40,6 +40,8 @@ namespace Rhino.DocObjects
 
     public class InstanceDefinition
     {
+        internal bool Deleted;
+
         public string Name { get; internal set; }
         public int Index { get; internal set; }
         public string SourceArchive { get; internal set; }
@@ -47,7 +49,7 @@ namespace Rhino.DocObjects
 
     public class RhinoObject
     {
-        internal bool Selected;
+        internal bool Selected, Locked;
 
         internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes)
         {
@@ -135,10 +137,15 @@ namespace Rhino.DocObjects.Tables
 
         public bool Delete(Guid id, bool quiet) => _objects.RemoveAll(o => o.Id == id) > 0;
 
-        /// <summary>Applies xform on top of an instance's own transform; the id stays the same.</summary>
+        public bool Lock(Guid objectId, bool ignoreLayerMode) => FindId(objectId) is RhinoObject obj && (obj.Locked = true);
+
+        /// <summary>
+        /// Applies xform on top of an instance's own transform; the id stays the same. A locked
+        /// object is not transformed.
+        /// </summary>
         public Guid Transform(Guid id, Transform xform, bool deleteOriginal)
         {
-            if (FindId(id) is not InstanceObject instance) return Guid.Empty;
+            if (FindId(id) is not InstanceObject instance || instance.Locked) return Guid.Empty;
             instance.InstanceXform = xform * instance.InstanceXform;
             return id;
         }
@@ -188,7 +195,7 @@ namespace Rhino.DocObjects.Tables
 
         public InstanceDefinition this[int index] => index >= 0 && index < _definitions.Count ? _definitions[index] : null;
 
-        public InstanceDefinition Find(string name) => _definitions.Find(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+        public InstanceDefinition Find(string name) => _definitions.Find(d => !d.Deleted && string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
@@ -196,6 +203,9 @@ namespace Rhino.DocObjects.Tables
             _definitions.Add(new InstanceDefinition { Name = name, Index = _definitions.Count });
             return _definitions.Count - 1;
         }
+
+        /// <summary>Marks the definition deleted, so Find no longer finds it by name.</summary>
+        public bool Delete(int idefIndex, bool deleteReferences, bool quiet) => this[idefIndex] is InstanceDefinition definition && (definition.Deleted = true);
 
         /// <summary>Links the definition to a file; fails when the file does not exist.</summary>
         public bool ModifySourceArchive(int index, FileIO.FileReference sourceArchive, InstanceDefinitionUpdateType updateType, bool quiet)

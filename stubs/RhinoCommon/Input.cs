@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon's command-line input (part of the Rhino host stand-in): each getter
 // prints its prompt and reads typed answers, one line each, from standard input:
-// a point "x,y,z"; a number; object names separated by spaces; an option by its name, a list or
+// a point "x,y,z" (clicked) or "Typed x,y,z" (typed, so no preview frame is drawn there); a number; object names separated by spaces; an option by its name, a list or
 // toggle option as Name=Value; an empty line for Enter; "Esc" or end of input to cancel.
 using System;
 using System.Collections.Generic;
@@ -168,15 +168,16 @@ namespace Rhino.Input.Custom
         {
         }
 
-        /// <summary>A typed point is drawn once, as the mouse would, before it is returned.</summary>
+        /// <summary>A clicked point is drawn once, as the mouse would, before it is returned.</summary>
         public GetResult Get() => Read(line =>
         {
-            var xyz = line.Split(',');
+            bool typed = line.StartsWith("Typed ");
+            var xyz = (typed ? line.Substring(6) : line).Split(',');
             var values = new double[3];
             if (xyz.Length != 3 || !Enumerable.Range(0, 3).All(i => double.TryParse(xyz[i], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i])))
                 return null;
             _point = new Point3d(values[0], values[1], values[2]);
-            DynamicDraw?.Invoke(this, new GetPointDrawEventArgs(_point));
+            if (!typed) DynamicDraw?.Invoke(this, new GetPointDrawEventArgs(_point));
             return GetResult.Point;
         });
 

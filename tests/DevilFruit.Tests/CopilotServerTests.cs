@@ -133,7 +133,8 @@ public class CopilotServerTests : IDisposable
     }
 
     // A slider gets its range whichever way round it is given, its value and type; a component
-    // and the script component (code, named inputs and outputs) are added; unknown types are not.
+    // and the script component (code, named inputs and outputs) are added; unknown types are not,
+    // nor is anything asked by a web page's connection (it carries an Origin), which is closed.
     [Fact]
     public async Task AddNode_PlacesSlidersComponentsAndScripts()
     {
@@ -162,6 +163,16 @@ public class CopilotServerTests : IDisposable
         Assert.Equal(new[] { "pts", "n", "k" }, Names(scriptNode["inputs"]));
         Assert.Equal(new[] { "r", "c" }, Names(scriptNode["outputs"]));
         Assert.Equal(code, doc.Objects.OfType<CSharpScriptComponent>().Single(c => c.InstanceGuid.ToString() == script).Code);
+
+        int count = doc.Objects.Count;
+        using var page = new ClientWebSocket();
+        page.Options.SetRequestHeader("Origin", "http://page.test");
+        var timeout = new CancellationTokenSource(10000).Token;
+        await page.ConnectAsync(new Uri($"ws://127.0.0.1:{McpServer.ActivePort}"), timeout);
+        var request = new JObject { ["id"] = 1, ["method"] = "gh_add_node", ["params"] = new JObject { ["type"] = "Addition" } };
+        await page.SendAsync(Encoding.UTF8.GetBytes(request.ToString()), WebSocketMessageType.Text, true, timeout);
+        Assert.Equal(WebSocketMessageType.Close, (await page.ReceiveAsync(new byte[8192], timeout)).MessageType);
+        Assert.Equal(count, (await Call(ws, "gh_get_canvas"))["result"]["nodes"].Count());
     }
 
     // A slider or a component's output goes to the named input; a wrong name lists the inputs.

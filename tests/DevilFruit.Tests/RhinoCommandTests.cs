@@ -91,6 +91,7 @@ public class RhinoCommandTests
         Assert.Equal(new Point3d(40, 0, 3), Block("outside").InsertionPoint);
     }
 
+    // The second pass's target is typed, so no preview frame is drawn at it.
     [Fact]
     public void SlideAssetsMovesByThePickedXYAndTakesTheMeshHeight()
     {
@@ -98,11 +99,13 @@ public class RhinoCommandTests
             "Block a Tree Assets 0,0,0",
             "Block b Tree Assets 4,-2,9",
             "Block c Tree Assets 1,1,1",
-            "DevilFruit_SlideAssets", "terrain", "a b", "1,1,0", "3,4,0", "");
+            "Block d Tree Assets -5,0,2",
+            "DevilFruit_SlideAssets", "terrain", "a b", "1,1,0", "3,4,0", "d", "0,0,0", "Typed 2,-3,0", "");
 
         Assert.Equal(new Point3d(2, 3, TerrainZ(3)), Block("a").InsertionPoint);
         Assert.Equal(new Point3d(6, 1, TerrainZ(1)), Block("b").InsertionPoint);
         Assert.Equal(new Point3d(1, 1, 1), Block("c").InsertionPoint);
+        Assert.Equal(new Point3d(-3, -3, TerrainZ(-3)), Block("d").InsertionPoint);
     }
 
     private static double ScaleOf(InstanceObject block) => new Vector3d(block.InstanceXform.M00, block.InstanceXform.M10, block.InstanceXform.M20).Length;
@@ -110,10 +113,13 @@ public class RhinoCommandTests
     [Fact]
     public void TreesRandomnizerScalesTreesWithinTheRange()
     {
-        // The maximum 1.2 is below the new minimum 1.5, so it is asked again.
-        Run("Block t1 Tree Trees 5,5,0",
+        // The maximum 1.2 is below the new minimum 1.5, so it is asked again. A locked tree is
+        // neither scaled nor counted.
+        var printed = Run("Block t1 Tree Trees 5,5,0",
             "Block t2 Tree Assets::Trees 9,1,2",
             "Block car Car Assets::Cars 3,3,0",
+            "Block locked Tree Trees 1,1,0",
+            (Action)(() => RhinoDoc.ActiveDoc.Objects.Lock(Block("locked").Id, true)),
             "DevilFruit_TreesRandomnizer", "Range", "1.5", "1.2", "1.6", "");
 
         foreach (var (name, at) in new[] { ("t1", new Point3d(5, 5, 0)), ("t2", new Point3d(9, 1, 2)) })
@@ -122,6 +128,8 @@ public class RhinoCommandTests
             Assert.InRange(ScaleOf(Block(name)), 1.5, 1.6);
         }
         Assert.Equal(1, ScaleOf(Block("car")), 9);
+        Assert.Equal(1, ScaleOf(Block("locked")), 9);
+        Assert.Contains("for 2 trees", printed);
     }
 
     [Fact]
