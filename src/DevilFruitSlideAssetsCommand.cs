@@ -236,7 +236,7 @@ namespace DevilFruit
                         Vector3d delta = finalTranslationDeltas[id];
                         // Deltas near zero are skipped so a click on the base point adds no empty
                         // transform.
-                        if (delta.Length > 2.3283064365386963e-10)
+                        if (delta.Length > RhinoMath.ZeroTolerance)
                         {
                             Transform xform = Transform.Translation(delta);
                             // Transform with deleteOriginal true replaces the object and returns a

@@ -606,7 +606,7 @@ namespace DevilFruit
                     RhinoApp.WriteLine("[DevilFruit] Exception in HandleMessage: " + e.Message + "\n" + e.StackTrace);
                     SendError(socket, request["id"], e.Message);
                 }
-            }), new object[] { });
+            }));
             }
             catch (Exception ex)
             {

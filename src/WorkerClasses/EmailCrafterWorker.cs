@@ -208,7 +208,7 @@ namespace DevilFruit.WorkerClasses
                     // The session is held as dynamic, so the returned awaitable is awaited
                     // dynamically and cast; a null message or one without ServerContent is skipped
                     // rather than ending the loop.
-                    var msg = (LiveServerMessage)await (dynamic)_session.ReceiveAsync(token);
+                    var msg = (LiveServerMessage)await _session.ReceiveAsync(token);
                     if (msg?.ServerContent == null) continue;
 
                     if (msg.ServerContent.TurnComplete == true) IsNyxSpeaking = false;
