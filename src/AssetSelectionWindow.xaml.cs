@@ -125,10 +125,10 @@ namespace DevilFruit
             try
             {
                 DirectoryInfo dirInfo = new DirectoryInfo(folderPath);
-                List<FileInfo> requestFiles = dirInfo.GetFiles("*.3dm", SearchOption.TopDirectoryOnly).ToList();
+                List<FileInfo> assetFiles = dirInfo.GetFiles("*.3dm", SearchOption.TopDirectoryOnly).ToList();
 
                 List<AssetItem> assetItems = new List<AssetItem>();
-                foreach (FileInfo fi in requestFiles)
+                foreach (FileInfo fi in assetFiles)
                 {
                     // IsSelected is set before the handler is attached, so restoring a checked
                     // state does not re-add the path.

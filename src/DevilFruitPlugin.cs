@@ -69,10 +69,9 @@ public class DevilFruitPlugin : PlugIn
     /// </summary>
     internal void LoadToolbar()
     {
-        // Despite the name, this is the plugin assembly's own folder, where DevilFruit.rui is
-        // expected.
-        var rhinoFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        var ruiPath = Path.Combine(rhinoFolder, "DevilFruit.rui");
+        // The plugin assembly's own folder, where DevilFruit.rui is expected.
+        var pluginFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        var ruiPath = Path.Combine(pluginFolder, "DevilFruit.rui");
 
         if (!File.Exists(ruiPath))
         {

@@ -55,7 +55,7 @@ namespace DevilFruit
                     go.AcceptNothing(true);
 
                     string[] modeOptions = { "Global", "Selected" };
-                    int methodOptionIndex = go.AddOptionList("Mode", modeOptions, 0);
+                    int modeOptionIndex = go.AddOptionList("Mode", modeOptions, 0);
                     int rangeOptionIndex = go.AddOption("Range", $"{minScale}_to_{maxScale}");
 
                     GetResult res = go.Get();
@@ -80,7 +80,7 @@ namespace DevilFruit
                     else if (res == GetResult.Option)
                     {
                         CommandLineOption opt = go.Option();
-                        if (opt.Index == methodOptionIndex)
+                        if (opt.Index == modeOptionIndex)
                         {
                             globalMode = opt.CurrentListOptionIndex == 0;
                             Settings.SetBool("GlobalMode", globalMode);
@@ -123,7 +123,7 @@ namespace DevilFruit
                         go.ClearCommandOptions();
 
                         string[] modeOptions = { "Global", "Selected" };
-                        int methodOptionIndex = go.AddOptionList("Mode", modeOptions, 1);
+                        int modeOptionIndex = go.AddOptionList("Mode", modeOptions, 1);
                         int rangeOptionIndex = go.AddOption("Range", $"{minScale}_to_{maxScale}");
 
                         GetResult res = go.GetMultiple(1, 0);
@@ -133,7 +133,7 @@ namespace DevilFruit
                         if (res == GetResult.Option)
                         {
                             CommandLineOption opt = go.Option();
-                            if (opt.Index == methodOptionIndex)
+                            if (opt.Index == modeOptionIndex)
                             {
                                 globalMode = opt.CurrentListOptionIndex == 0;
                                 Settings.SetBool("GlobalMode", globalMode);

@@ -241,7 +241,7 @@ namespace DevilFruit
             }
         }
 
-        private void OnCopyCrafterPromptClick(object sender, RoutedEventArgs e)
+        private void OnCopyCrafterEmailClick(object sender, RoutedEventArgs e)
         {
             if (!string.IsNullOrEmpty(CrafterResultTextBox.Text))
             {
@@ -249,7 +249,7 @@ namespace DevilFruit
             }
         }
 
-        private void OnUseCrafterPromptClick(object sender, RoutedEventArgs e)
+        private void OnUseCrafterEmailClick(object sender, RoutedEventArgs e)
         {
             CraftedEmailTextBox.Text = CrafterResultTextBox.Text;
             CrafterResultBorder.Visibility = Visibility.Collapsed;

@@ -37,7 +37,7 @@ public class ImageTextToTextWorker
         // unchanged.
         string modelName = string.IsNullOrEmpty(selectedModel) ? "gemini-2.5-pro" : selectedModel;
         
-        List<Content> linkedContents = new List<Content>
+        List<Content> contents = new List<Content>
         {
             new Content
             {
@@ -74,7 +74,7 @@ public class ImageTextToTextWorker
 
         GenerateContentResponse response = await _client.Models.GenerateContentAsync(
             model: modelName,
-            contents: linkedContents,
+            contents: contents,
             config: generateContentConfig
         );
 

@@ -223,29 +223,29 @@ namespace DevilFruit
                 else if (menuState == 1)
                 {
                     // MODE: SelectPoints
-                    GetObject selectGp = new GetObject();
-                    selectGp.SetCommandPrompt("Select point objects for asset insertion");
-                    selectGp.GeometryFilter = Rhino.DocObjects.ObjectType.Point;
-                    selectGp.EnablePreSelect(false, false);
-                    selectGp.EnablePostSelect(true);
+                    GetObject selectGo = new GetObject();
+                    selectGo.SetCommandPrompt("Select point objects for asset insertion");
+                    selectGo.GeometryFilter = Rhino.DocObjects.ObjectType.Point;
+                    selectGo.EnablePreSelect(false, false);
+                    selectGo.EnablePostSelect(true);
 
                     OptionToggle deleteOption = new OptionToggle(deleteSelectedPoints, "No", "Yes");
                     OptionToggle randomScaleOption = new OptionToggle(randomScale, "No", "Yes");
 
-                    selectGp.ClearCommandOptions();
-                    selectGp.AddOptionToggle("DeleteSelectedPoints", ref deleteOption);
-                    selectGp.AddOptionToggle("RandomScale", ref randomScaleOption);
-                    int optScaleRange = selectGp.AddOption("ScaleRange", $"{minScale}_to_{maxScale}");
-                    int optPickLocations = selectGp.AddOption("PickLocations");
-                    int optSelectSurfaces = selectGp.AddOption("SelectSurfaces");
+                    selectGo.ClearCommandOptions();
+                    selectGo.AddOptionToggle("DeleteSelectedPoints", ref deleteOption);
+                    selectGo.AddOptionToggle("RandomScale", ref randomScaleOption);
+                    int optScaleRange = selectGo.AddOption("ScaleRange", $"{minScale}_to_{maxScale}");
+                    int optPickLocations = selectGo.AddOption("PickLocations");
+                    int optSelectSurfaces = selectGo.AddOption("SelectSurfaces");
 
                     // Selecting objects finishes picking right away, adding the selected points to
                     // any that were placed earlier.
-                    GetResult selectRes = selectGp.GetMultiple(1, 0);
+                    GetResult selectRes = selectGo.GetMultiple(1, 0);
 
                     if (selectRes == GetResult.Option)
                     {
-                        var op = selectGp.Option();
+                        var op = selectGo.Option();
                         if (op.Index == optScaleRange)
                         {
                             if (RhinoGet.GetNumber("Minimum scale factor", true, ref minScale, 0.01, 100.0) != Rhino.Commands.Result.Success) continue;
@@ -273,7 +273,7 @@ namespace DevilFruit
                     else if (selectRes == GetResult.Object)
                     {
                         // Object selected
-                        foreach (var objRef in selectGp.Objects())
+                        foreach (var objRef in selectGo.Objects())
                         {
                             if (objRef.Geometry() is Point point)
                             {
@@ -318,7 +318,7 @@ namespace DevilFruit
                     }
                     else if (surfaceRes == GetResult.Object)
                     {
-                        var breps = new List<Mesh>();
+                        var surfaceMeshes = new List<Mesh>();
                         foreach (var objRef in surfaceGo.Objects())
                         {
                             var face = objRef.Face();
@@ -330,7 +330,7 @@ namespace DevilFruit
                                 if (duplicated != null)
                                 {
                                     var meshes = Mesh.CreateFromBrep(duplicated, MeshingParameters.FastRenderMesh);
-                                    if (meshes != null) breps.AddRange(meshes);
+                                    if (meshes != null) surfaceMeshes.AddRange(meshes);
                                 }
                             }
                             else
@@ -339,17 +339,17 @@ namespace DevilFruit
                                 if (brep != null)
                                 {
                                     var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
-                                    if (meshes != null) breps.AddRange(meshes);
+                                    if (meshes != null) surfaceMeshes.AddRange(meshes);
                                 }
                             }
                         }
 
-                        if (breps.Count > 0)
+                        if (surfaceMeshes.Count > 0)
                         {
                             // All meshes are merged into a single mesh because GetPoint.Constrain
                             // takes only one mesh.
                             pickSurfaceMesh = new Mesh();
-                            foreach(var b in breps) pickSurfaceMesh.Append(b);
+                            foreach(var m in surfaceMeshes) pickSurfaceMesh.Append(m);
                             menuState = 0;
                         }
                     }
